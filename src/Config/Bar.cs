@@ -19,6 +19,8 @@ namespace HPBarheim.Config
     internal enum AilmentBarLayout { Horizontal, Vertical }
     internal enum CllcShow { LikeCLLC, Show, Hide }
     internal enum IndicatorAnchor { Name, Bar, Free }
+    /// <summary>Which enemies carry a health bar: the targeted one, every damaged one, or all.</summary>
+    internal enum HealthBarMode { Targeted, Damaged, Always }
     /// <summary>
     /// Icons draws icons only, Name puts words in the name only, Both does both, and None shows
     /// neither.

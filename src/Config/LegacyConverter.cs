@@ -480,8 +480,8 @@ internal static class LegacyConverter
         var side = x.E<HSide>(p + "Side");
         var fontSize = x.I(p + "FontSize");
         float ox = x.F(p + "OffsetX"), oy = x.F(p + "OffsetY");
-        // Only a Character anchor maps to Full; every other mode anchors to the bar.
-        AnchorTo am = anchorMode == IndicatorAnchor.Character ? AnchorTo.Full : AnchorTo.Bar;
+        // Only a Name anchor maps to Name; every other mode anchors to the bar.
+        AnchorTo am = anchorMode == IndicatorAnchor.Name ? AnchorTo.Name : AnchorTo.Bar;
         BarPos pos; float dist;
         // A Free symbol is re-based onto the bar anchor and placed Inside. Side-mounted symbols
         // get a gap of a tenth of the font size, for example 2 for size 20.

@@ -85,7 +85,7 @@ namespace HPBarheim.Hud
             _content.localEulerAngles = vertical ? new Vector3(0f, 0f, 90f) : Vector3.zero;
             _content.anchoredPosition = vertical ? new Vector2(height, 0f) : Vector2.zero;
             _tiledRect.sizeDelta = new Vector2(width, height);
-            _shineRect.sizeDelta = new Vector2(width, height);
+            _shineRect.sizeDelta = new Vector2(width, Mathf.Max(0f, height - s.ShineInset));
 
             // Tiled pattern.
             _tiled.enabled = false;

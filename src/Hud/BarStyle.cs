@@ -23,6 +23,8 @@ namespace HPBarheim.Hud
         public bool Vertical;
         public bool FillVertical;
         public Color GradientStart;
+        // The gradient spans the fill itself, whatever its amount, instead of the whole bar.
+        public bool GradientOnFill;
 
         // motion
         public bool Phantom;
@@ -57,6 +59,8 @@ namespace HPBarheim.Hud
         public bool PatternFillOnly;
         public bool PatternFineBlocks;
         public float Shine;
+        // Pixels between the bar's top edge and the top of the shine.
+        public float ShineInset;
         public float Opacity;
 
         public static BarStyle Normal()
@@ -83,7 +87,7 @@ namespace HPBarheim.Hud
             };
             // The look settings overwrite shared fields after the initializer, so any field also
             // set there would be replaced.
-            HPConfig.BarLook.ApplyTo(s, normalMode: true);
+            HPConfig.BarLook.ApplyTo(s, hpBlocksAllowed: true);
             s.GradientStart = HPConfig.BarLook.GradientColor.Value;
             return s;
         }
@@ -112,7 +116,7 @@ namespace HPBarheim.Hud
             };
             // Normal mode is passed here too, so the boss look is applied the same way as the
             // normal bar look.
-            HPConfig.BossBarLook.ApplyTo(s, normalMode: true);
+            HPConfig.BossBarLook.ApplyTo(s, hpBlocksAllowed: true);
             s.GradientStart = HPConfig.BossBarLook.GradientColor.Value;
             return s;
         }

@@ -75,8 +75,8 @@ internal sealed class BossBarWidget
 
         _bar = new HealthBarView(_root);
         _ailments = new AilmentBarsView(_root, HPConfig.BossAilment);
-        _status = new StatusEffectsView(_root, font, showDurations: true);
-        _armorBar = new ArmorBarView(_root, font, showText: true);
+        _status = new StatusEffectsView(_root, font, boss: true);
+        _armorBar = new ArmorBarView(_root, font, boss: true);
         _stars = new BossStarsView(_root, font);
         _mods = new BossModifierView(_root, font);
         _hp = UiFactory.Text("BossHp", _root, font);
@@ -232,9 +232,9 @@ internal sealed class BossBarWidget
             _bar.SetMaxHealth(max);
             _bar.Tick(Mathf.Clamp01(cur / max), HudState.Hostile, dt);
             UpdateHealthText(cur, max);
-            _ailments.Tick(null, dt, preview: true);
-            _status.Tick(null, dt, preview: true);
-            _armorBar.Tick(null, previewMode: true);
+            _ailments.Tick(null, dt, sample: true);
+            _status.Tick(null, dt, sample: true);
+            _armorBar.Tick(null, sample: true);
         }
         else if (c != null)
         {
@@ -252,9 +252,9 @@ internal sealed class BossBarWidget
             }
             else
             {
-                _ailments.Tick(c, dt, preview: false);
-                _status.Tick(c, dt, preview: false);
-                _armorBar.Tick(c, previewMode: false);
+                _ailments.Tick(c, dt, sample: false);
+                _status.Tick(c, dt, sample: false);
+                _armorBar.Tick(c, sample: false);
             }
         }
 
@@ -403,10 +403,10 @@ internal sealed class BossBarWidget
             // The preview dresses its sample with a CLLC affix to show how one reads.
             _previewCllc.Affix = PreviewSample.CllcBossAffix;
             // Shows the sample with a CLLC affix so the preview demonstrates how the affix reads.
-            return CreatureLevelControlSupport.PreviewName(_previewCllc, _rawName, stars: true);
+            return CreatureLevelControlSupport.PreviewName(_previewCllc, _rawName, boss: true);
         }
         if (_cllc == null) return _rawName;
-        return CreatureLevelControlSupport.DisplayName(_cllc, _prefab, _rawName, stars: true);
+        return CreatureLevelControlSupport.DisplayName(_cllc, _prefab, _rawName, boss: true);
     }
 
     private void ApplyLayout()

@@ -186,8 +186,8 @@ namespace HPBarheim.Hud
             _bar = new HealthBarView(_content);
             _stagger = new StaggerBarView(_content);
             _ailments = new AilmentBarsView(_content, HPConfig.Ailment);
-            _status = new StatusEffectsView(_content, font, interactable: false);
-            _armorBar = new ArmorBarView(_content, font, interactable: false);
+            _status = new StatusEffectsView(_content, font, boss: false);
+            _armorBar = new ArmorBarView(_content, font, boss: false);
             _hpText = UiFactory.Text("HpText", _content, font);
 
             // Star images, each with an outline image behind it.

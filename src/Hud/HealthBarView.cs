@@ -195,11 +195,11 @@ namespace HPBarheim.Hud
             }
 
             // The gradient is fill-local; when its direction matches the fill's,
-            // the end color follows how full the bar is.
+            // the end color follows how full the bar is, unless the style spans it over the fill.
             bool directionVertical = _s.Vertical;
             // Example: gradient and fill both horizontal at 40% fill gives end = Lerp(start, base,
             // 0.4).
-            Color end = directionVertical != _s.FillVertical
+            Color end = directionVertical != _s.FillVertical || _s.GradientOnFill
                 ? baseColor                                       // no spectrum visible
                 : Color.Lerp(start, baseColor, _shown);           // full spectrum at full fill
             _gradient.Set(start, end, directionVertical);

@@ -64,7 +64,7 @@ namespace HPBarheim.Hud
         {
             SetFont(t, HPConfig.GeneralFont.Value);
             t.fontSize = s.FontSize.Value;
-            t.fontStyle = s.FontStyle.Value;
+            t.fontStyle = (FontStyles)s.FontStyle.Value;
             t.characterSpacing = s.LetterSpacing.Value;
             // A block without a color entry leaves the text's color as it is.
             if (s.Color != null) SetColor(t, s.Gradient.Value, s.Color.Value, s.GradientColorA.Value, s.GradientColorB.Value, s.GradientDirection.Value);

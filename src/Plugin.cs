@@ -75,7 +75,7 @@ namespace HPBarheim
         void OnDestroy()
         {
             // Null when Awake threw before the Harmony instance was created.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -71,6 +71,8 @@ namespace HPBarheim.Compat
 
         public static bool Active => _ok && HPConfig.CreatureLevelControlSupport.Value;
 
+        public static bool IconsOn => Active && HPConfig.CllcModifierIcons.Value;
+
         public static void Init(Harmony harmony)
         {
             // The mod counts as installed only when its plugin instance exists, not merely when it
@@ -451,6 +453,21 @@ namespace HPBarheim.Compat
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Appends the effect, infusion and affix icons to buf from start while they fit and
+        /// returns the next index; total counts every icon, also those that did not fit ("+N").
+        /// </summary>
+        public static int Sprites(CllcEffect e, CllcInfusion f, CllcAffix a, Sprite[] buf, int start, ref int total)
+        {
+            foreach (var s in new[] { Hud.ModifierIconSprite.Cllc(e), Hud.ModifierIconSprite.Cllc(f), Hud.ModifierIconSprite.Cllc(a) })
+            {
+                if (s == null) continue;
+                total++;
+                if (start < buf.Length) buf[start++] = s;
+            }
+            return start;
         }
 
         public static string PreviewName(CllcInfo i, string name, bool boss)

@@ -934,7 +934,7 @@ namespace HPBarheim.Config
         private const int CurrentLayout = 13;
 
         // One layout per HUD preset, in the enum's order; null = no layout.
-        private static readonly string[] HudPresetLayouts =
+        internal static readonly string[] HudPresetLayouts =
         {
             "Default", "Ember", "Valkyrie", "Iron", "Tidal", "Minimalist",
             null, null, null, null, null, "Royal", "Tactical", "Brutal", "Arcane"

@@ -76,7 +76,8 @@ namespace HPBarheim.Compat
         public static void Init(Harmony harmony)
         {
             // The mod counts as installed only when its plugin instance exists, not merely when it
-            // is listed.
+            // is listed. A start without it forgets what an earlier start found.
+            _ok = false;
             _installed = Chainloader.PluginInfos.TryGetValue(PluginGuid, out var info)
                          && info?.Instance != null;
             if (!_installed)

@@ -89,6 +89,8 @@ namespace HPBarheim.Compat
         public static void Init()
         {
             BepInEx.PluginInfo info;
+            // A start without the add-on forgets what an earlier start found.
+            _ok = _modsOk = false;
             _installed = Chainloader.PluginInfos.TryGetValue(PluginGuid, out info) && info != null && info.Instance != null;
             if (!_installed) return;
 

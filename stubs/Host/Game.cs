@@ -203,8 +203,16 @@ namespace HPBarheim.Host
             var sb = new StringBuilder();
             sb.Append("--- screen ").Append(Screen.width).Append('x').Append(Screen.height).Append(" t=").AppendLine(Time.time.ToString("0.00", Inv));
             Transform gameHud = EnemyHud.instance != null ? EnemyHud.instance.transform : null;
+            var ui = new StringBuilder();
             foreach (GameObject g in StubEngine.All)
-                if (g.transform.parent == null && g.transform != gameHud) Walk(g.transform, g.name, 1f, sb);
+                if (g.transform.parent == null && g.transform != gameHud) Walk(g.transform, g.name, 1f, ui);
+            // Runs of the same line (a bar's dividers) are printed once with their count.
+            string[] lines = ui.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0, n; i < lines.Length; i += n)
+            {
+                for (n = 1; i + n < lines.Length && lines[i + n] == lines[i]; n++) { }
+                sb.AppendLine(n > 1 ? lines[i] + " x" + n : lines[i]);
+            }
 
             if (EnemyHud.instance != null && typeof(EnemyHud).GetField("m_huds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(EnemyHud.instance) is IDictionary huds)
                 foreach (EnemyHud.HudData h in huds.Values)
@@ -258,7 +266,7 @@ namespace HPBarheim.Host
                 {
                     Rect r = i.rectTransform.rect;
                     Vector3 s = t.lossyScale;
-                    sb.Append("image ").Append(path).Append(" sprite=").Append(i.sprite != null ? i.sprite.name : "-")
+                    sb.Append("image ").Append(path).Append(" sprite=").Append(i.sprite == null ? "-" : i.sprite.name.Length > 0 ? i.sprite.name : "?")
                       .Append(' ').Append(Mathf.RoundToInt(r.width * s.x)).Append('x').Append(Mathf.RoundToInt(r.height * s.y))
                       .Append(i.type == Image.Type.Filled ? " fill=" + i.fillAmount.ToString("0.###", Inv) : "")
                       .Append(' ').Append(Hex(i.color)).AppendLine(fade);

@@ -43,8 +43,9 @@ namespace TalentTree
         public static Sprite GetStatusIcon(string name)
         {
             if (Icons.TryGetValue(name, out Sprite s) && s != null) return s;
-            var tex = new Texture2D(8, 8) { name = "TalentTree." + name };
-            return Icons[name] = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
+            s = Sprite.Create(new Texture2D(8, 8), new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
+            s.name = "TalentTree." + name;
+            return Icons[name] = s;
         }
 
         public static float GetArmor(Character c) => Zdo(c).GetFloat("TalentTree_Armor");

@@ -6,10 +6,8 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        private float _aspect = -1;
         public float fieldOfView { get; set; } = 65f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float aspect { get => _aspect > 0 ? _aspect : pixelWidth / (float)pixelHeight; set => _aspect = value; }
+        public float aspect => pixelWidth / (float)pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public int scaledPixelWidth => pixelWidth;
@@ -53,7 +51,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
         public bool isRootCanvas => transform.parent == null;

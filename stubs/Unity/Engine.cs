@@ -75,17 +75,13 @@ namespace UnityEngine
         internal static void Raise(string s, string st, LogType t) => logMessageReceived?.Invoke(s, st, t);
     }
 
-    // Unity's console: lines go to standard error and to Application.logMessageReceived.
+    // Unity's console: exceptions thrown in message methods go to standard error and Application.logMessageReceived.
     public static class Debug
     {
-        static void Write(LogType t, object m, string st = "")
+        public static void LogException(Exception e)
         {
-            Console.Error.WriteLine("[Unity " + t + "] " + m);
-            Application.Raise(m?.ToString(), st, t);
+            Console.Error.WriteLine("[Unity Exception] " + e);
+            Application.Raise(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
         }
-        public static void Log(object m) => Write(LogType.Log, m);
-        public static void LogWarning(object m) => Write(LogType.Warning, m);
-        public static void LogError(object m) => Write(LogType.Error, m);
-        public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace);
     }
 }

@@ -15,8 +15,8 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal Color32[] px;
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
 
@@ -33,24 +33,18 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public TextureFormat format { get; private set; }
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            this.format = format;
             px = new Color32[width * height];
         }
 
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = c; }
         public Color GetPixel(int x, int y) => px[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixels(Color[] c) { for (int i = 0; i < px.Length; i++) px[i] = c[i]; }
         public void SetPixels32(Color32[] c) => Array.Copy(c, px, px.Length);
-        public Color[] GetPixels() => Array.ConvertAll(px, c => (Color)c);
         public Color32[] GetPixels32() => (Color32[])px.Clone();
-        public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
         // Copies a block of the active RenderTexture into this texture at x, y.
@@ -111,7 +105,6 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Load(data);
         public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Load(data);
     }
 
@@ -120,14 +113,12 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot) => Create(tex, rect, pivot, 100f);
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(tex, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new Sprite { texture = tex, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+            new Sprite { texture = tex, rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
     public enum SpriteMeshType { FullRect, Tight }
 
@@ -147,29 +138,23 @@ namespace UnityEngine
         }
     }
 
-    // Keeps property values by id; HasProperty answers for any property the shader declares or that was set.
+    // Keeps property values by id; HasProperty answers for the properties that have a value (the shader's defaults are set by its maker).
     public class Material : Object
     {
-        internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
         private readonly HashSet<string> _keywords = new HashSet<string>();
         public Shader shader { get; set; }
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source.values) values[kv.Key] = kv.Value; }
+        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source.values) values[kv.Key] = kv.Value; _keywords.UnionWith(source._keywords); }
 
-        public virtual bool HasProperty(int id) => values.ContainsKey(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => values.ContainsKey(id);
         public void SetColor(int id, Color c) => values[id] = c;
-        public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
         public Color GetColor(int id) => values.TryGetValue(id, out object v) && v is Color c ? c : default;
-        public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
         public void SetFloat(int id, float f) => values[id] = f;
-        public void SetFloat(string n, float f) => SetFloat(Shader.PropertyToID(n), f);
         public float GetFloat(int id) => values.TryGetValue(id, out object v) && v is float f ? f : 0;
-        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     }
 
     // Records the font file; Valid says whether the file starts with a TrueType/OpenType header.
@@ -177,7 +162,6 @@ namespace UnityEngine
     {
         public string path { get; }
         public bool Valid { get; }
-        public Font() { }
         public Font(string name)
         {
             path = name;

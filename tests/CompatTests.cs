@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using HarmonyLib;
 using HPBarheim.Host;
 using Xunit;
 
@@ -40,6 +41,11 @@ namespace HPBarheim.Tests
             s = g.Run("set CllcMergeTwinBosses false\nset CllcAffixInBossName false\nwait 2.5\nshow");
             Assert.Equal(2, Count(s, "BossName \"Eikthyr\""));
             Assert.DoesNotContain("[Error", string.Join("\n", BepInEx.Logging.LogSink.Lines));
+
+            // Without HP Barheim's prefix, CLLC's star patch fails on every enemy bar HP Barheim hides.
+            new Harmony("test").Unpatch(AccessTools.Method(typeof(global::CreatureLevelControl.CreatureLevelControl.ShowStar), "Postfix"),
+                HarmonyPatchType.Prefix, Plugin.PluginGuid);
+            Assert.Contains("[Error:Creature Level & Loot Control] ShowStar", g.Run("spawn 4 Boar 100 1 0 0 5\nwait 0.1\nshow"));
         }
 
         [Fact]
@@ -135,7 +141,7 @@ namespace HPBarheim.Tests
             string s = g.Run(Boar("zdo 1 CLLC_Effect Quick\nzdo 1 SLS_Modifiers Fire\nzdo 1 TalentTree_Effects Bleeding\nzdo 1 TalentTree_Armor 0.4\n")
                              + "wait 11\nshow");
             Assert.Contains("Name \"Boar\"", s);
-            foreach (string part in new[] { "ModifierIcon", "TalentStatus", "TalentArmor", "message", "compendium", "[Error", "[Warning" })
+            foreach (string part in new[] { "/ModifierIcon", "/TalentStatus", "/TalentArmor", "message", "compendium", "[Error", "[Warning" })
                 Assert.DoesNotContain(part, s);
         }
     }

@@ -27,7 +27,7 @@ namespace UnityEngine
         {
             if (!Alive(obj)) return;
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component c && c is not Transform) c.gameObject.RemoveComponent(c);
+            else if (obj is Component c) { if (c is not Transform) c.gameObject.RemoveComponent(c); }
             else obj.destroyed = true;
         }
         public static void DontDestroyOnLoad(Object obj) { }

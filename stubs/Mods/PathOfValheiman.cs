@@ -55,8 +55,9 @@ namespace PathOfValheiman
         public static Sprite Icon(string name)
         {
             if (_icons.TryGetValue(name, out Sprite s) && s != null) return s;
-            var tex = new Texture2D(16, 16) { name = "PathOfValheiman." + name };
-            return _icons[name] = Sprite.Create(tex, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
+            s = Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
+            s.name = "PathOfValheiman." + name;
+            return _icons[name] = s;
         }
     }
 }

@@ -139,22 +139,22 @@ namespace UnityEngine
     }
 
     // Keeps property values by id; HasProperty answers for the properties that have a value (the shader's defaults are set by its maker).
-    public class Material : Object
+    public sealed class Material : Object
     {
-        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         private readonly HashSet<string> _keywords = new HashSet<string>();
         public Shader shader { get; set; }
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source.values) values[kv.Key] = kv.Value; _keywords.UnionWith(source._keywords); }
+        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source._values) _values[kv.Key] = kv.Value; _keywords.UnionWith(source._keywords); }
 
-        public bool HasProperty(int id) => values.ContainsKey(id);
-        public void SetColor(int id, Color c) => values[id] = c;
-        public Color GetColor(int id) => values.TryGetValue(id, out object v) && v is Color c ? c : default;
-        public void SetFloat(int id, float f) => values[id] = f;
-        public float GetFloat(int id) => values.TryGetValue(id, out object v) && v is float f ? f : 0;
+        public bool HasProperty(int id) => _values.ContainsKey(id);
+        public void SetColor(int id, Color c) => _values[id] = c;
+        public Color GetColor(int id) => _values.TryGetValue(id, out object v) && v is Color c ? c : default;
+        public void SetFloat(int id, float f) => _values[id] = f;
+        public float GetFloat(int id) => _values.TryGetValue(id, out object v) && v is float f ? f : 0;
     }
 
     // Records the font file; Valid says whether the file starts with a TrueType/OpenType header.

@@ -51,7 +51,7 @@ namespace HPBarheim.Tests
             Assert.Contains("EnemyHud/Content/StunIcon sprite=stun", s);
             // Placed against the stagger bar's right side, at its height.
             Vector3 bar = At("StaggerBar"), stun = At("StunIcon");
-            Assert.True(false && stun.x > bar.x && Mathf.Abs(stun.y - bar.y) < 40f, stun + " beside " + bar);
+            Assert.True(stun.x > bar.x && Mathf.Abs(stun.y - bar.y) < 1f, stun + " beside " + bar);
 
             Assert.DoesNotContain("StunIcon", g.Run("set EnableStunIcon false\nwait 0.1\nshow"));
         }

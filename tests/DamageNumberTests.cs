@@ -28,11 +28,13 @@ namespace HPBarheim.Tests
             Assert.Contains("game text Normal \"20\"", s);
         }
 
+        // The camera behind the player, as the game's third-person one, so the player's own number is in view.
         [Theory]
         [InlineData("hit 1 20", "20", "#FFF2BFFF")]
         [InlineData("hit 1 5 Weak", "5 Weak", "#FF52C0FF")]
         [InlineData("hit 1 3 Resistant", "3 Resistant", "#9E9E9EFF")]
         [InlineData("hit 1 300", "300", "#FFDD00FF")]
+        [InlineData("stagger 1\nhit 1 10", "10", "#FFDD00FF")]
         [InlineData("hit 1 1000", "1000", "#FF3B30FF")]
         [InlineData("zdo 1 health 500\nheal 1 4", "+4", "#80FF80FF")]
         [InlineData("hit 1 7 Blocked", "Blocked 7", "#B3FFD8FF")]
@@ -41,7 +43,9 @@ namespace HPBarheim.Tests
         public void KindsAreLabelledAndColoured(string action, string text, string color)
         {
             using var g = new Game();
-            string s = g.Run(Troll + action + "\nwait 0.1\nshow");
+            g.Run(Troll);
+            UnityEngine.Camera.main.transform.position = new UnityEngine.Vector3(0f, 2.5f, -4f);
+            string s = g.Run(action + "\nwait 0.1\nshow");
             Assert.Equal(1, Shown.Count(s, "DamageNumbers/Damage"));
             Assert.Contains(color, Shown.Line(s, $"Damage \"{text}\""));
             Assert.DoesNotContain("game text", s);

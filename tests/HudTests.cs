@@ -99,20 +99,21 @@ namespace HPBarheim.Tests
             Assert.Contains("EnemyHud/Aware \"?\"", g.Run("target 1\nwait 0.1\nshow"));
             string s = g.Run("alert 1\nwait 0.1\nshow");
             Assert.Contains("EnemyHud/Alerted \"!\"", s);
-            Assert.DoesNotContain("Aware", s);
+            Assert.DoesNotContain("EnemyHud/Aware", s);
             Assert.DoesNotContain("EnemyHud/A", g.Run("set EnableAlertedIndicator false\nwait 0.1\nshow"));
         }
 
+        // Bosses keep the game's bar while the others lose theirs; with the setting or the plugin off both show.
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void GameEnemyBarHiddenExceptBosses(bool hide)
+        [InlineData("HideVanillaBossHud false", false, true)]
+        [InlineData("HideVanillaEnemyHud false\nset HideVanillaBossHud false", true, true)]
+        [InlineData("Enabled false", true, true)]
+        public void GameEnemyBarHiddenExceptBosses(string settings, bool enemyBar, bool bossBar)
         {
             using var g = new Game();
-            string s = g.Run($"set HideVanillaEnemyHud {hide}\nset HideVanillaBossHud false\nplayer 0 0 0\nspawn 1 Boar 100 1 0 0 6\n"
-                             + "spawn 2 Eikthyr 500 1 4 0 20 boss\nalert 2\nwait 0.5\nshow");
-            Assert.Contains("game boss bar \"Eikthyr\" 500/500", s);
-            Assert.Equal(!hide, s.Contains("game hud \"Boar\" 100/100"));
+            string s = g.Run($"set {settings}\nplayer 0 0 0\nspawn 1 Boar 100 1 0 0 6\nspawn 2 Eikthyr 500 1 4 0 20 boss\nalert 2\nwait 0.5\nshow");
+            Assert.Equal(bossBar, s.Contains("game boss bar \"Eikthyr\" 500/500"));
+            Assert.Equal(enemyBar, s.Contains("game hud \"Boar\" 100/100"));
         }
     }
 }

@@ -16,6 +16,9 @@ namespace ConfigurationManager
     {
         private static bool _advanced;
 
+        // The window starts with advanced settings hidden.
+        private void Awake() => _advanced = false;
+
         /// <summary>Draws the window once, clicking the button labelled pressButton.</summary>
         public static string DrawOnce(string pressButton, string typedText)
         {

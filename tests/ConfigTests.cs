@@ -166,29 +166,29 @@ WarnAboutZenTargeting = false
 
         // An indicator on the name stays on the name; a free one goes inside the bar, re-based on its anchor.
         [Theory]
-        [InlineData(IndicatorAnchor.Name, HSide.Above, AnchorTo.Name, BarPos.Above, 2f, 10f)]
-        [InlineData(IndicatorAnchor.Bar, HSide.Right, AnchorTo.Bar, BarPos.Right, 3f, 10f)]
-        [InlineData(IndicatorAnchor.Free, HSide.Above, AnchorTo.Bar, BarPos.Inside, 2f, 6f)]
-        public void IndicatorAnchorMapping(IndicatorAnchor anchor, HSide side, AnchorTo to, BarPos pos, float dist, float ox)
+        [InlineData("Name", "Above", "Name", "Above", 2f, 10f)]
+        [InlineData("Bar", "Right", "Bar", "Right", 3f, 10f)]
+        [InlineData("Free", "Above", "Bar", "Inside", 2f, 6f)]
+        public void IndicatorAnchorMapping(string anchor, string side, string to, string pos, float dist, float ox)
         {
-            var o = Convert1(("AlertedAnchor", anchor), ("AlertedSide", side), ("AlertedFontSize", 30),
-                ("AlertedOffsetX", 10f), ("HealthBarOffsetX", 4f));
-            Assert.Equal(to, o["AlertedAnchor"]);
-            Assert.Equal(pos, o["AlertedPosition"]);
+            var o = Convert1(("AlertedAnchor", Enum.Parse<IndicatorAnchor>(anchor)), ("AlertedSide", Enum.Parse<HSide>(side)),
+                ("AlertedFontSize", 30), ("AlertedOffsetX", 10f), ("HealthBarOffsetX", 4f));
+            Assert.Equal(to, o["AlertedAnchor"].ToString());
+            Assert.Equal(pos, o["AlertedPosition"].ToString());
             Assert.Equal(dist, o["AlertedDistance"]);
             Assert.Equal(ox, o["AlertedOffsetX"]);
         }
 
         // An absolute text offset becomes a side of the bar and a gap (bar at Y 10, 20 high, font 16).
         [Theory]
-        [InlineData(40f, BarPos.Above, 12f, 0f)]
-        [InlineData(-40f, BarPos.Below, 32f, 0f)]
-        [InlineData(15f, BarPos.Inside, 4f, 5f)]
-        public void TextOffsetBecomesSide(float y, BarPos pos, float dist, float oy)
+        [InlineData(40f, "Above", 12f, 0f)]
+        [InlineData(-40f, "Below", 32f, 0f)]
+        [InlineData(15f, "Inside", 4f, 5f)]
+        public void TextOffsetBecomesSide(float y, string pos, float dist, float oy)
         {
             var o = Convert1(("HealthBarOffsetY", 10f), ("HealthBarHeight", 20f), ("EnemyNameFontSize", 16),
                 ("EnemyNameOffsetY", y), ("EnemyNameAlignment", HAlign.Right));
-            Assert.Equal(pos, o["EnemyNamePosition"]);
+            Assert.Equal(pos, o["EnemyNamePosition"].ToString());
             Assert.Equal(dist, o["EnemyNameDistance"]);
             Assert.Equal(oy, o["EnemyNameOffsetY"]);
             Assert.Equal(EdgeAlign.End, o["EnemyNameAlignment"]);

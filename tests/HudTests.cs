@@ -105,14 +105,14 @@ namespace HPBarheim.Tests
 
         // Bosses keep the game's bar while the others lose theirs; with the setting or the plugin off both show.
         [Theory]
-        [InlineData("HideVanillaBossHud false", false, true)]
-        [InlineData("HideVanillaEnemyHud false\nset HideVanillaBossHud false", true, true)]
-        [InlineData("Enabled false", true, true)]
-        public void GameEnemyBarHiddenExceptBosses(string settings, bool enemyBar, bool bossBar)
+        [InlineData("HideVanillaBossHud false", false)]
+        [InlineData("HideVanillaEnemyHud false\nset HideVanillaBossHud false", true)]
+        [InlineData("Enabled false", true)]
+        public void GameEnemyBarHiddenExceptBosses(string settings, bool enemyBar)
         {
             using var g = new Game();
             string s = g.Run($"set {settings}\nplayer 0 0 0\nspawn 1 Boar 100 1 0 0 6\nspawn 2 Eikthyr 500 1 4 0 20 boss\nalert 2\nwait 0.5\nshow");
-            Assert.Equal(bossBar, s.Contains("game boss bar \"Eikthyr\" 500/500"));
+            Assert.Contains("game boss bar \"Eikthyr\" 500/500", s);
             Assert.Equal(enemyBar, s.Contains("game hud \"Boar\" 100/100"));
         }
     }

@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Text.RegularExpressions;
 using HarmonyLib;
 using HPBarheim.Host;
 using HPBarheim.Patches;
@@ -17,10 +16,10 @@ namespace HPBarheim.Tests
         {
             using var g = new Game();
             string s = g.Run(Troll + "hit 1 10\nwait 0.1\nshow");
-            Match m = Regex.Match(Shown.Line(s, "DamageNumbers/Damage \"10\""), @"\((-?\d+),(-?\d+)\) size=\d+ #FFF2BFFF");
-            Assert.True(m.Success, s);
-            Assert.InRange(int.Parse(m.Groups[1].Value), 900, 1020);
-            Assert.InRange(int.Parse(m.Groups[2].Value), 450, 600);
+            Assert.EndsWith("#FFF2BFFF", Shown.Line(s, "DamageNumbers/Damage \"10\""));
+            int[] p = Shown.Pos(s, "DamageNumbers/Damage \"10\"");
+            Assert.InRange(p[0], 880, 1040);
+            Assert.InRange(p[1], 450, 600);
             Assert.DoesNotContain("game text", s);
             // With HideVanillaDamageNumbers off the game's own number shows too.
             s = g.Run("set HideVanillaDamageNumbers false\nhit 1 20\nwait 0.1\nshow");

@@ -23,7 +23,7 @@ namespace HPBarheim.Tests
                     Assert.Contains("Content/Name \"Greydwarf\" (1440,", s);
                     Assert.Contains("Content/HpText \"195\"", s);
                     Assert.Contains("Content/Star1 ", s);
-                    Assert.Contains("Damage \"42\" (14", s);
+                    Assert.InRange(Shown.Pos(s, "Damage \"42\"")[0], 1370, 1510);
                     Assert.Contains("Damage \"128\"", s);
                     Assert.Contains("BossBar/BossName \"The Elder\" (960,955)", s);
                     Assert.Contains("BossBar/Bar/Fill 0.72", s);

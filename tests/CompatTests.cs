@@ -15,8 +15,6 @@ namespace HPBarheim.Tests
         // A boar in front of the player with the given network values, hit so its bar shows.
         private static string Boar(string zdo) => "player 0 0 0\nspawn 1 Boar 100 3 0 0 6\n" + zdo + "hit 1 10\nwait 0.5\n";
 
-        private static string Line(string screen, string part) => screen.Split('\n').FirstOrDefault(l => l.Contains(part)) ?? "";
-        private static int Count(string screen, string part) => screen.Split('\n').Count(l => l.Contains(part));
 
         [Fact]
         public void CreatureLevelControl()
@@ -25,21 +23,21 @@ namespace HPBarheim.Tests
             // CLLC's own settings say: effect as colour, infusion in the name.
             string s = g.Run(Boar("zdo 1 CLLC_Effect Quick\nzdo 1 CLLC_Infusion Fire\n") + "show");
             Assert.Contains("Name \"Fire Boar\"", s);
-            Assert.EndsWith("#FF00FFFF", Line(s, "/Star0 ").TrimEnd());
+            Assert.EndsWith("#FF00FFFF", Shown.Line(s, "/Star0 ").TrimEnd());
             Assert.Contains("sprite=CllcModifiers.Fire", s);
             Assert.Contains("WeakIcon0 sprite=frost", s);
             Assert.Contains("its star patch now skips the enemy bars HP Barheim hides", s);
 
             s = g.Run("set CllcEffectDisplay Text\nset CllcInfusionInName Hide\nset CllcModifierIcons false\nwait 2.5\nshow");
             Assert.Contains("Name \"Quick Boar\"", s);
-            Assert.EndsWith("#FFD94CFF", Line(s, "/Star0 ").TrimEnd());
+            Assert.EndsWith("#FFD94CFF", Shown.Line(s, "/Star0 ").TrimEnd());
             Assert.DoesNotContain("CllcModifiers", s);
 
             s = g.Run("kill 1\nspawn 2 Eikthyr 500 1 -3 0 20 boss\nspawn 3 Eikthyr 500 1 3 0 22 boss\nzdo 2 CLLC_Affix Twin\nzdo 3 CLLC_Affix Twin\n"
                       + "hit 2 50\nhit 3 50\nwait 1\nshow");
-            Assert.Equal(1, Count(s, "BossName \"Twin Eikthyr\""));
+            Assert.Equal(1, Shown.Count(s, "BossName \"Twin Eikthyr\""));
             s = g.Run("set CllcMergeTwinBosses false\nset CllcAffixInBossName false\nwait 2.5\nshow");
-            Assert.Equal(2, Count(s, "BossName \"Eikthyr\""));
+            Assert.Equal(2, Shown.Count(s, "BossName \"Eikthyr\""));
             Assert.DoesNotContain("[Error", string.Join("\n", BepInEx.Logging.LogSink.Lines));
 
             // Without HP Barheim's prefix, CLLC's star patch fails on every enemy bar HP Barheim hides.
@@ -81,8 +79,8 @@ namespace HPBarheim.Tests
             using var g = new Game(mods: "talent");
             string s = g.Run(Boar("zdo 1 TalentTree_Effects Bleeding:5,Slowed,Marked:20\nzdo 1 TalentTree_Armor 0.4\nzdo 1 TalentTree_ArmorBreak 0.25\n")
                              + "wait 0.5\nshow");
-            Assert.Contains("sprite=TalentTree.Bleeding", Line(s, "TalentStatus/Icon0"));
-            Assert.EndsWith("#FFFFFFFF", Line(s, "TalentStatus/Icon0").TrimEnd());
+            Assert.Contains("sprite=TalentTree.Bleeding", Shown.Line(s, "TalentStatus/Icon0"));
+            Assert.EndsWith("#FFFFFFFF", Shown.Line(s, "TalentStatus/Icon0").TrimEnd());
             Assert.Contains("TalentStatus/Icon2 sprite=TalentTree.Marked", s);
             // 40% armor less a quarter: 30%, two thirds of TalentTree's top of 45%.
             Assert.Contains("TalentArmorText \"30%\"", s);
@@ -91,8 +89,8 @@ namespace HPBarheim.Tests
 
             // Bleeding has under TalentStatusWarnSeconds (3) left: it blinks; the rest do not.
             s = g.Run("wait 2.2\nshow");
-            Assert.DoesNotContain("#FFFFFFFF", Line(s, "TalentStatus/Icon0"));
-            Assert.Contains("#FFFFFFFF", Line(s, "TalentStatus/Icon1"));
+            Assert.DoesNotContain("#FFFFFFFF", Shown.Line(s, "TalentStatus/Icon0"));
+            Assert.Contains("#FFFFFFFF", Shown.Line(s, "TalentStatus/Icon1"));
             s = g.Run("set TalentStatusMax 1\nwait 3\nshow");
             Assert.Contains("TalentStatus/Icon0 sprite=TalentTree.Slowed", s);
             Assert.DoesNotContain("TalentStatus/Icon1", s);
@@ -108,12 +106,12 @@ namespace HPBarheim.Tests
             {
                 Assert.DoesNotContain("message", g.Run("wait 9\nshow"));
                 string s = g.Run("wait 1.5\nshow");
-                Assert.Equal(2, Count(s, "message TopLeft"));
+                Assert.Equal(2, Shown.Count(s, "message TopLeft"));
                 Assert.Contains("conflict with Zen Targeting, SeneaL UI", s);
                 Assert.Contains("compendium \"HP Barheim - Compatibility\"", s);
                 Assert.Contains("[Warning:HP Barheim] SeneaL UI: ", s);
                 Assert.Contains("[Warning:HP Barheim] Zen Targeting: ", s);
-                Assert.Equal(2, Count(g.Run("wait 8.5\nshow"), "message TopLeft"));
+                Assert.Equal(2, Shown.Count(g.Run("wait 8.5\nshow"), "message TopLeft"));
                 Assert.DoesNotContain("message", g.Run("wait 9\nshow"));
             }
 

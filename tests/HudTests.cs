@@ -1,20 +1,8 @@
-using System.Linq;
-using System.Text.RegularExpressions;
 using HPBarheim.Host;
 using Xunit;
 
 namespace HPBarheim.Tests
 {
-    // Lines of a host "show".
-    internal static class Shown
-    {
-        public static string Line(string screen, string part) => screen.Split('\n').FirstOrDefault(l => l.Contains(part)) ?? "";
-        public static int Count(string screen, string part) => screen.Split('\n').Count(l => l.Contains(part));
-        // The screen position (x, y) of the first line with the part.
-        public static int[] Pos(string screen, string part) =>
-            Regex.Match(Line(screen, part), @"\((-?\d+),(-?\d+)\)").Groups.Values.Skip(1).Select(v => int.Parse(v.Value)).ToArray();
-    }
-
     // The enemy HUD over creatures near the player, and the game's own enemy bars it hides.
     public class HudTests
     {

@@ -17,7 +17,6 @@ namespace HPBarheim.Tests
         private static readonly int CritFire = DamageNumbers.TypeOf(0, 1, true);
 
         private static string Hex(Color32 c) => "#" + c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        private static string Line(string screen, string part) => screen.Split('\n').FirstOrDefault(l => l.Contains(part)) ?? "";
         private static float Scale(string text) =>
             StubEngine.All.Select(o => o.GetComponent<TextMeshProUGUI>()).First(t => t != null && t.text == text).transform.localScale.x;
 
@@ -26,12 +25,12 @@ namespace HPBarheim.Tests
         {
             using var g = new Game(mods: "pov");
             string s = g.Run(Troll + $"text 1 {CritFire} 50\ntext 1 {DamageNumbers.TypeOf(0, 0, false)} 20\nwait 0.5\nshow");
-            Assert.Contains(Hex(PathOfValheimanSupport.NumberColor(1, 0, true)), Line(s, "Damage \"50\""));
+            Assert.Contains(Hex(PathOfValheimanSupport.NumberColor(1, 0, true)), Shown.Line(s, "Damage \"50\""));
             Assert.Equal(HPConfig.DamageNumberHeavyScale.Value, Scale("50") / Scale("20"), 3);
             Assert.DoesNotContain("game text", s);
 
             s = g.Run($"set PathOfValheimanColors false\ntext 1 {CritFire} 51\nwait 0.1\nshow");
-            Assert.Contains(Hex(HPConfig.DamageNumberHeavyColor.Value), Line(s, "Damage \"51\""));
+            Assert.Contains(Hex(HPConfig.DamageNumberHeavyColor.Value), Shown.Line(s, "Damage \"51\""));
 
             s = g.Run($"set PathOfValheimanSupport false\ntext 1 {CritFire} 52\nwait 0.1\nshow");
             Assert.Contains($"game text {CritFire} \"52\"", s);
@@ -54,8 +53,8 @@ namespace HPBarheim.Tests
             Assert.DoesNotContain("BossBar/AilmentBars/Gauge0", s);
             // The full fire gauge pulses: its icon's alpha moves while the frost one's stays.
             string later = g.Run("wait 0.1\nshow");
-            Assert.NotEqual(Line(s, "GaugeIcon0 "), Line(later, "GaugeIcon0 "));
-            Assert.Equal(Line(s, "GaugeIcon2 "), Line(later, "GaugeIcon2 "));
+            Assert.NotEqual(Shown.Line(s, "GaugeIcon0 "), Shown.Line(later, "GaugeIcon0 "));
+            Assert.Equal(Shown.Line(s, "GaugeIcon2 "), Shown.Line(later, "GaugeIcon2 "));
 
             Assert.DoesNotContain("AilmentBars", g.Run("set PathOfValheimanGauges false\nwait 0.1\nshow"));
         }

@@ -1,3 +1,4 @@
+using System.Linq;
 using HPBarheim.Host;
 using Xunit;
 

@@ -86,6 +86,10 @@ namespace HPBarheim.Tests
             Assert.Contains("TalentArmorText \"30%\"", s);
             Assert.Contains("TalentArmorBar/Fill 0.667", s);
             Assert.Contains("TalentArmorIcon sprite=shield-star", s);
+            // With its gradient on, the armor fill runs from ArmorColor to GradientColor over its own length.
+            g.Run("set TalentArmorGradient true\nset TalentArmorGradientColor FF0000FF\nwait 0.2");
+            var fill = UnityEngine.StubEngine.All.First(o => o.name == "Fill" && o.activeInHierarchy && o.transform.parent.name == "TalentArmorBar");
+            Assert.Equal(new UnityEngine.Color(1f, 0f, 0f, 1f), fill.GetComponent<UnityEngine.UI.Image>().Mesh().Select(v => (UnityEngine.Color)v.color).Last());
 
             // Bleeding has under TalentStatusWarnSeconds (3) left: it blinks; the rest do not.
             s = g.Run("wait 2.2\nshow");

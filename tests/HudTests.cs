@@ -108,5 +108,16 @@ namespace HPBarheim.Tests
             Assert.Contains("game boss bar \"Eikthyr\" 500/500", s);
             Assert.Equal(enemyBar, s.Contains("game hud \"Boar\" 100/100"));
         }
+    
+
+        // The bar look's shine starts HealthBarShineInset pixels below the bar's top edge.
+        [Fact]
+        public void ShineStartsItsInsetBelowTheTop()
+        {
+            using var g = new Game();
+            g.Run("set HealthBarShine true\nset HealthBarShineInset 4\nplayer 0 0 0\nspawn 1 Troll 600 1 0 0 8\nhit 1 10\nwait 0.2");
+            var shine = UnityEngine.StubEngine.All.First(o => o.name == "Shine" && o.activeInHierarchy && o.transform.parent.parent.parent.name == "Bar");
+            Assert.Equal(16f - 4f, ((UnityEngine.RectTransform)shine.transform).sizeDelta.y);
+        }
     }
 }

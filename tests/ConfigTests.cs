@@ -92,6 +92,21 @@ WarnAboutZenTargeting = false
             finally { Directory.Delete(dir, true); }
         }
 
+        [Fact]
+        public void OldDefaultPresetsBecomeTheDefaultLayouts()
+        {
+            string dir = Folder("[00. Preset]\nPreset = Default\nBossBarPreset = Default\n[03. Health Bar]\nHealthBarWidth = 180\n");
+            try
+            {
+                using var g = new Game(dir);
+                Assert.Equal("180", Val("HealthBarWidth"));
+                Assert.Equal("Barheim-Enemies", Val("EnemyHudLayout"));
+                Assert.Equal("Barheim-boss", Val("BossBarLayout"));
+                Assert.DoesNotContain("unknown", Log);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         // A file in the 1.3 layout, an empty file and a fresh install are not converted.
         [Theory]
         [InlineData("[02. Health Bar]\nHealthBarWidth = 200\n\n[99. Advanced]\nConfigLayout = 13\n")]

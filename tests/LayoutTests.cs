@@ -78,6 +78,26 @@ namespace HPBarheim.Tests
         }
 
         [Fact]
+        public void UnreadableLayoutFileIsNotCalledUnknown()
+        {
+            string dir = ConfigTests.Folder("[00. Layouts]\nEnemyHudLayout = Mine\n[99. Advanced]\nConfigLayout = 13\n");
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config", "HPBarheim", "layouts", "enemy"));
+                File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "HPBarheim", "layouts", "enemy", "Mine.json"), "{ broken");
+                using var g = new Game(dir);
+                string s = g.Do("show");
+                Assert.Contains("Layout file Mine.json could not be read", s);
+                Assert.DoesNotContain("unknown", s);
+                Assert.Contains("\nAppliedEnemyHudLayout = Barheim-Enemies", Cfg(dir));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void WindowListsVisibleSettingsInOrder()
         {
             using var g = new Game();

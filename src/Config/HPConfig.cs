@@ -785,6 +785,9 @@ namespace HPBarheim.Config
 
         private static string LayoutOfPreset(string preset, bool boss)
         {
+            // The old default presets are the default layouts now.
+            if (preset == nameof(HudPreset.Default))
+                return (boss ? LayoutManager.BossBuiltInNames : LayoutManager.EnemyBuiltInNames)[0];
             if (boss)
                 return System.Enum.IsDefined(typeof(BossPreset), preset ?? "") ? preset : null;
             if (!System.Enum.IsDefined(typeof(HudPreset), preset ?? ""))

@@ -99,8 +99,10 @@ namespace HPBarheim.Config
             }
             if (typed == null && text == null)
             {
-                Plugin.Log.LogWarning("Layout \"" + name + "\" is unknown (not built in, no file " + name +
-                                      ".json); nothing changed.");
+                // A file that is there but unreadable has already said so.
+                if (!File.Exists(Path.Combine(Folder(boss), name + ".json")))
+                    Plugin.Log.LogWarning("Layout \"" + name + "\" is unknown (not built in, no file " + name +
+                                          ".json); nothing changed.");
                 return false;
             }
 

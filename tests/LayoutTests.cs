@@ -83,8 +83,9 @@ namespace HPBarheim.Tests
             string dir = ConfigTests.Folder("[00. Layouts]\nEnemyHudLayout = Mine\n[99. Advanced]\nConfigLayout = 13\n");
             try
             {
-                Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config", "HPBarheim", "layouts", "enemy"));
-                File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "HPBarheim", "layouts", "enemy", "Mine.json"), "{ broken");
+                string enemy = Path.Combine(dir, "BepInEx", "config", "HPBarheim", "layouts", "enemy");
+                Directory.CreateDirectory(enemy);
+                File.WriteAllText(Path.Combine(enemy, "Mine.json"), "{ broken");
                 using var g = new Game(dir);
                 string s = g.Do("show");
                 Assert.Contains("Layout file Mine.json could not be read", s);

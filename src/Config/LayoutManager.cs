@@ -86,9 +86,10 @@ namespace HPBarheim.Config
         {
             Dictionary<string, object> typed = null;
             Dictionary<string, string> text = null;
+            string file = Path.Combine(Folder(boss), name + ".json");
             int b = Array.IndexOf(BuiltIns(boss), name);
             if (b < 0)
-                text = Read(Path.Combine(Folder(boss), name + ".json"));
+                text = Read(file);
             else
             {
                 typed = boss && b > 0
@@ -100,7 +101,7 @@ namespace HPBarheim.Config
             if (typed == null && text == null)
             {
                 // A file that is there but unreadable has already said so.
-                if (!File.Exists(Path.Combine(Folder(boss), name + ".json")))
+                if (!File.Exists(file))
                     Plugin.Log.LogWarning("Layout \"" + name + "\" is unknown (not built in, no file " + name +
                                           ".json); nothing changed.");
                 return false;

@@ -71,6 +71,12 @@ namespace HPBarheim.Tests
             s = g.Run("kill 1\nset StarLevelSystemModifiers Both\nset PreviewEnemy true\nwait 0.5\nshow");
             Assert.Contains("Name \"Burning Fast Brutal Greydwarf\"", s);
             Assert.Contains("sprite=Modifiers.Brutal", s);
+
+            // A modifier with no icon is counted in the "+N" of the enemy and of the boss.
+            s = g.Run("set PreviewEnemy false\nspawn 2 Boar 100 1 0 0 6\nspawn 3 Eikthyr 500 1 0 0 20 boss\n"
+                      + "zdo 2 SLS_Modifiers Fire,Mystery\nzdo 3 SLS_Modifiers Fire,Mystery\nhit 2 10\nhit 3 50\nwait 1\nshow");
+            Assert.Contains("Content/ModifierMore \"+1\"", s);
+            Assert.Contains("BossModifierMore \"+1\"", s);
         }
 
         [Fact]

@@ -55,6 +55,9 @@ namespace HPBarheim.Tests
             string later = g.Run("wait 0.1\nshow");
             Assert.NotEqual(Shown.Line(s, "GaugeIcon0 "), Shown.Line(later, "GaugeIcon0 "));
             Assert.Equal(Shown.Line(s, "GaugeIcon2 "), Shown.Line(later, "GaugeIcon2 "));
+            // A setting changed while the frost gauge is empty reaches it when it fills again.
+            s = g.Run("zdo 1 pov_frost 0\nwait 1\nset AilmentBarBackgroundColor FF0000FF\nwait 0.2\nzdo 1 pov_frost 40\nwait 1\nshow");
+            Assert.EndsWith("#FF0000FF", Shown.Line(s, "EnemyHud/Content/AilmentBars/Gauge2/Background").TrimEnd());
 
             Assert.DoesNotContain("AilmentBars", g.Run("set PathOfValheimanGauges false\nwait 0.1\nshow"));
         }

@@ -98,7 +98,7 @@ namespace HPBarheim.Hud
                 float val = sample ? PreviewSample.Ailment(k) : PathOfValheimanGauges.Read(c, PathOfValheimanGauges.Kinds[k]);
                 // Eases at 3 per second, so an empty gauge fills in about a third of a second.
                 _shown[k] = Mathf.MoveTowards(_shown[k], val, FillSpeed * dt);
-                if (_shown[k] >= MinShown || val >= MinShown) visible++;
+                if (_shown[k] >= MinShown) visible++;
             }
             if (visible == 0) { Hide(); return; }
 
@@ -136,7 +136,8 @@ namespace HPBarheim.Hud
                 spot.CenterX(containerW), spot.CenterY(containerH));
 
             BarLook look = _cfg.Look;
-            // A changed config version forces every slot to restyle once.
+            // A changed config version forces every slot to restyle once; a hidden one restyles
+            // when it shows again.
             bool restyle = _styleVersion != HPConfig.Version;
             _styleVersion = HPConfig.Version;
             bool followGauge = _cfg.GlowFollowsGauge.Value;
@@ -148,7 +149,7 @@ namespace HPBarheim.Hud
                 bool active = _shown[k] >= MinShown;
                 HealthBarView bar = _bars[k];
                 if (bar.Root.gameObject.activeSelf != active) bar.Root.gameObject.SetActive(active);
-                if (!active) continue;
+                if (!active) { if (restyle) _lastW[k] = -1f; continue; }
 
                 BarStyle s = _styles[k];
                 float shown = Mathf.Clamp01(_shown[k]);

@@ -136,9 +136,9 @@ namespace HPBarheim.Hud
                 // At 60 frames per second dt is about 0.0167, so a gauge moves about 0.05 per
                 // frame toward its reading.
                 _shown[i] = Mathf.MoveTowards(_shown[i], target, FillSpeed * dt);
-                // A gauge counts while either its shown value or its reading reaches MinShown, so
-                // a draining gauge keeps the view open until it empties.
-                if (_shown[i] >= MinShown || target >= MinShown) visible++;
+                // A gauge counts while its shown value reaches MinShown, as it is drawn, so a
+                // draining gauge keeps the view open until it empties.
+                if (_shown[i] >= MinShown) visible++;
             }
             if (visible == 0) { Hide(); return; }
             if (!_visible) { _visible = true; _root.gameObject.SetActive(true); }
@@ -177,7 +177,7 @@ namespace HPBarheim.Hud
 
             BarLook look = _cfg.Look;
             // The config version is compared once per tick, so a settings change restyles every
-            // gauge in this pass.
+            // shown gauge in this pass and marks the hidden ones to restyle when they show again.
             bool restyle = _styleVersion != HPConfig.Version;
             _styleVersion = HPConfig.Version;
             bool glowFollows = _cfg.GlowFollowsGauge.Value;
@@ -191,7 +191,7 @@ namespace HPBarheim.Hud
                 if (b.Root.gameObject.activeSelf != on) b.Root.gameObject.SetActive(on);
                 bool wantIcon = on && _cfg.ShowIcons.Value;
                 if (_icons[i].gameObject.activeSelf != wantIcon) _icons[i].gameObject.SetActive(wantIcon);
-                if (!on) continue;
+                if (!on) { if (restyle) _lastW[i] = -1f; continue; }
 
                 BarStyle s = _styles[i];
                 float fill = Mathf.Clamp01(_shown[i]);

@@ -114,8 +114,8 @@ namespace HPBarheim.Hud
                 LowPulse = HPConfig.BossBarLowHealthPulse.Value,
                 LowColor = HPConfig.BossBarLowHealthColor.Value,
             };
-            // Normal mode is passed here too, so the boss look is applied the same way as the
-            // normal bar look.
+            // HP blocks are allowed here too, as the boss look binds their settings; the fine block
+            // sizes stay off.
             HPConfig.BossBarLook.ApplyTo(s, hpBlocksAllowed: true);
             s.GradientStart = HPConfig.BossBarLook.GradientColor.Value;
             return s;

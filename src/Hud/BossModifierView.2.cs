@@ -81,9 +81,9 @@ namespace HPBarheim.Hud
             int max = Mathf.Min(HPConfig.BossModifierIconMax.Value, MaxSlots);
             // Shown icons are limited by the sprites supplied, the total, and the config cap.
             int shown = Mathf.Min(Mathf.Min(total, count), max);
-            // The overflow is counted against the cap, not against count. Example: total 11, cap
-            // 8, count 8 gives 8 icons and "+3".
-            int extra = total > max ? total - max : 0;
+            // The overflow is every modifier not drawn. Example: total 11, cap 8, count 8 gives 8
+            // icons and "+3"; total 10, cap 8, count 3 gives 3 icons and "+7".
+            int extra = total - shown;
             string more = extra > 0 ? FormatMore(extra) : "";
             bool haveMore = more.Length > 0;
 

@@ -74,9 +74,9 @@ internal sealed class BossModifierView
 
         int cap = Mathf.Min(HPConfig.BossModifierIconMax.Value, MaxSlots);
         int shown = Mathf.Min(Mathf.Min(total, count), cap);
-        // With a cap of 5 and a total of 7, five icons show with "+2". A cap above MaxSlots is
-        // clamped to 8.
-        int extra = total > cap ? total - cap : 0;
+        // With a cap of 5 and a total of 7, five icons show with "+2"; a modifier with no icon
+        // counts in the "+N" too. A cap above MaxSlots is clamped to 8.
+        int extra = total - shown;
         string more = extra > 0 ? FormatMore(extra) : "";
         // A format that yields an empty string hides the count.
         bool showMore = more.Length > 0;

@@ -630,13 +630,13 @@ namespace HPBarheim.Hud
             _modAppliedLayout = HPBarheim.Config.HPConfig.Version;
 
             // The cap is the smaller of the user setting and the slot count; "+N" counts
-            // everything past the cap, not past the sprites actually resolved. Example: total 11,
-            // cap 8 gives 8 icons and "+3".
+            // everything not drawn, past the cap or past the sprites actually resolved. Example:
+            // total 11, cap 8 gives 8 icons and "+3".
             int cap = Mathf.Min(HPBarheim.Config.HPConfig.ModifierIconMax.Value, MaxModifierIcons);
             // Shown can be lower than total when fewer sprites resolved than modifiers exist, so
             // the row never indexes past filled sprite slots.
             int shown = Mathf.Min(Mathf.Min(total, _modCount), cap);
-            int extra = total > cap ? total - cap : 0;
+            int extra = total - shown;
             string moreText = extra > 0 ? FormatModifierMore(extra) : "";
             bool moreOn = moreText.Length > 0;
 

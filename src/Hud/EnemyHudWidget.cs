@@ -720,7 +720,7 @@ namespace HPBarheim.Hud
             // Capped at the configured maximum and the slot count; the rest shows as "+N".
             int configured = Mathf.Min(HPConfig.ModifierIconMax.Value, MaxModifierIcons);
             int shown = Mathf.Min(Mathf.Min(total, _modCount), configured);
-            int extra = total > configured ? total - configured : 0;
+            int extra = total - shown;
             string moreText = extra > 0 ? FormatModifierMore(extra) : "";
             bool hasMore = moreText.Length > 0;
 

@@ -114,8 +114,7 @@ namespace HPBarheim.Hud
                 LowPulse = HPConfig.BossBarLowHealthPulse.Value,
                 LowColor = HPConfig.BossBarLowHealthColor.Value,
             };
-            // HP blocks are allowed here too, as the boss look binds their settings; the fine block
-            // sizes stay off.
+            // HP blocks are allowed here too, as the boss look binds their settings.
             HPConfig.BossBarLook.ApplyTo(s, hpBlocksAllowed: true);
             s.GradientStart = HPConfig.BossBarLook.GradientColor.Value;
             return s;

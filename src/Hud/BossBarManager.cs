@@ -114,7 +114,7 @@ namespace HPBarheim.Hud
                 : VanillaBossHud.VanillaMaxDistance();
             // Squared range compares directly with sqrMagnitude and avoids a square root per
             // character.
-            float max = maxRange * maxRange;
+            float maxSqr = maxRange * maxRange;
             bool onlyAlerted = HPConfig.BossShowWhenAlerted.Value;
             int max_bars = Mathf.Max(1, HPConfig.BossMaxBars.Value);
             Vector3 pos = player.transform.position;
@@ -130,7 +130,7 @@ namespace HPBarheim.Hud
                 }
 
                 float d = (c.transform.position - pos).sqrMagnitude;
-                if (d > max)
+                if (d > maxSqr)
                 {
                     continue;
                 }

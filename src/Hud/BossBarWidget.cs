@@ -45,8 +45,8 @@ internal sealed class BossBarWidget
     private bool _preview;
     private readonly CllcInfo _previewCllc = new CllcInfo();
     private readonly Sprite[] _modSprites = new Sprite[BossModifierView.MaxSlots];
-    private readonly Sprite[] _povSprites = new Sprite[8];   // Path of Valheiman glyphs
-    private readonly Sprite[] _slsSprites = new Sprite[8];   // Star Level System glyphs
+    private readonly Sprite[] _povSprites = new Sprite[BossModifierView.MaxSlots];   // Path of Valheiman glyphs
+    private readonly Sprite[] _slsSprites = new Sprite[BossModifierView.MaxSlots];   // Star Level System glyphs
     /// <summary>
     /// -1 marks these caches as unread or the mod as off. RefreshModifiers treats any mismatch as a
     /// change.
@@ -260,14 +260,14 @@ internal sealed class BossBarWidget
 
         float fade = HPConfig.BossBarFadeSeconds.Value;
         // Fully visible only while wanted and bound to a target or showing the preview.
-        float target = Wanted && (c != null || _preview) ? 1f : 0f;
+        float targetAlpha = Wanted && (c != null || _preview) ? 1f : 0f;
         // Alpha moves by dt / fade each frame. With fade 0.5 and dt 0.016 that is 0.032 per frame,
         // about 0.5 s end to end. A fade of zero or less snaps, which also avoids dividing by
         // zero.
-        _alpha = fade <= 0f ? target : Mathf.MoveTowards(_alpha, target, dt / fade);
+        _alpha = fade <= 0f ? targetAlpha : Mathf.MoveTowards(_alpha, targetAlpha, dt / fade);
         _group.alpha = _alpha;
         // Stays true during a fade-out so the caller keeps ticking until alpha reaches 0.
-        return target > 0f || _alpha > 0f;
+        return targetAlpha > 0f || _alpha > 0f;
     }
 
     private void UpdateHealthText(float cur, float max)

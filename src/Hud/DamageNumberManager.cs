@@ -68,13 +68,13 @@ namespace HPBarheim.Hud
                 if (c == null || c == player || c.IsPlayer()) { continue; }
                 if (!showTamed && c.IsTamed()) { continue; }
                 if ((c.transform.position - selfPos).sqrMagnitude > rangeSq) { continue; }
-                var here = c.GetHealth();
+                var health = c.GetHealth();
                 if (!_hp.TryGetValue(c, out var t))
                 {
                     // A newly tracked character starts with its current health as the baseline, so
                     // the first frame it is seen never yields a number.
                     t = _hpPool.Count > 0 ? _hpPool.Pop() : new HpTrack();
-                    t.LastHp = here;
+                    t.LastHp = health;
                     _hp[c] = t;
                 }
                 // Marks the entry live this frame; entries whose Seen lags behind are pooled and
@@ -82,23 +82,23 @@ namespace HPBarheim.Hud
                 t.Seen = _frame;
                 // Positive when health dropped; healing gives a negative delta, which fails the
                 // minimum-damage test.
-                var d = t.LastHp - here;
+                var d = t.LastHp - health;
                 if (d >= minDmg)
                 {
                     if (!hookActive)
                     {
                         // Fallback path: without the hook the kind is unknown, so the hit is shown
                         // as plain damage, and as a kill once health reaches about zero.
-                        SpawnNumber(c, d, here <= 0.01f, "Normal", false, false, now);
+                        SpawnNumber(c, d, health <= 0.01f, "Normal", false, false, now);
                     }
                     else if (debug)
                     {
-                        Plugin.Log.LogInfo("[hp-delta] " + c.GetHoverName() + " lost " + d.ToString("0.##") + " (hp " + t.LastHp.ToString("0.#") + " -> " + here.ToString("0.#") + ")");
+                        Plugin.Log.LogInfo("[hp-delta] " + c.GetHoverName() + " lost " + d.ToString("0.##") + " (hp " + t.LastHp.ToString("0.#") + " -> " + health.ToString("0.#") + ")");
                     }
                 }
                 // Updated every frame even below the threshold, so small losses are not summed
                 // into a later number.
-                t.LastHp = here;
+                t.LastHp = health;
             }
             _stale.Clear();
             // Stale keys are collected first because the dictionary cannot be changed while it is
@@ -183,10 +183,9 @@ namespace HPBarheim.Hud
                     color = HPConfig.TooHardNumberColor.Value;
                     break;
             }
-            var scaleF = _canvas.scaleFactor;
             // The screen point is in pixels and ScreenPos must be in canvas units, so it is
             // divided by the canvas scale factor.
-            var p = PreviewSample.EnemyScreenPoint / scaleF;
+            var p = PreviewSample.EnemyScreenPoint / _canvas.scaleFactor;
             p.y -= 70f;
             p.x += UnityEngine.Random.Range(-30f, 30f);
             // Born uses unscaled time to match the OnScreen branch in Animate, which ages preview
@@ -203,8 +202,7 @@ namespace HPBarheim.Hud
             // position and never reads the target.
             if (h.TypeName == "TooHard")
             {
-                var s = Localize("$msg_toohard", "Too hard");
-                Emit(h.Pos, s, HPConfig.TooHardNumberColor.Value, 1f, 0f, now);
+                Emit(h.Pos, Localize("$msg_toohard", "Too hard"), HPConfig.TooHardNumberColor.Value, 1f, 0f, now);
                 return;
             }
             var c = h.Target;
@@ -221,11 +219,11 @@ namespace HPBarheim.Hud
                     HPConfig.BlockedNumberColor.Value, 1f, 0f, now);
                 return;
             }
-            var pl = c.IsPlayer() || h.MySelf;
+            var isPlayer = c.IsPlayer() || h.MySelf;
             // Damage to the player is never styled as a kill, so kill color and scale apply to
             // monsters only.
-            var kill = !pl && (c.GetHealth() <= 0.01f || c.IsDead());
-            SpawnNumber(c, h.Value, kill, h.TypeName, pl, h.Staggered, now, h.Pos, h.Crit, h.PovElement, h.PovKind);
+            var kill = !isPlayer && (c.GetHealth() <= 0.01f || c.IsDead());
+            SpawnNumber(c, h.Value, kill, h.TypeName, isPlayer, h.Staggered, now, h.Pos, h.Crit, h.PovElement, h.PovKind);
         }
 
         private void SpawnNumber(Character c, float damage, bool kill, string typeName, bool isPlayer, bool staggered, float now,
@@ -408,10 +406,10 @@ namespace HPBarheim.Hud
                 if (_localize == null) { return fallback; }
                 if (_localizationInstance == null)
                 {
-                    var inst = _localize.DeclaringType;
-                    var p = AccessTools.Property(inst, "instance");
+                    var type = _localize.DeclaringType;
+                    var p = AccessTools.Property(type, "instance");
                     // The field is only read when no instance property exists.
-                    var f = p == null ? AccessTools.Field(inst, "instance") : null;
+                    var f = p == null ? AccessTools.Field(type, "instance") : null;
                     // Cached only once it is non-null, so a missing instance is looked up again on
                     // later calls.
                     _localizationInstance = p != null ? p.GetValue(null, null) : (f != null ? f.GetValue(null) : null);

@@ -728,21 +728,21 @@ namespace HPBarheim.Hud
             float size = look.Size.Value, spacing = look.Spacing.Value;
 
             // On the name, the row sits on one of the name's sides; without a measured name box it falls back to below.
-            bool cell = HPConfig.ModifierPlace.OnName;
-            NameSide onName = (cell && HPConfig.ModifierPlace.NameSide != null
+            bool onName = HPConfig.ModifierPlace.OnName;
+            NameSide side = (onName && HPConfig.ModifierPlace.NameSide != null
                                 ? HPConfig.ModifierPlace.NameSide.Value : NameSide.Below);
             // Left, right and above need a measured name box; without one the row goes below.
-            if (cell && onName != NameSide.Below && !_nameBoxOn) onName = NameSide.Below;
+            if (onName && side != NameSide.Below && !_nameBoxOn) side = NameSide.Below;
             bool anySeen = shown > 0 || hasMore;
             // Height of the row: the icons or the "+N" text, whichever is taller.
-            float more = Mathf.Max(shown > 0 ? size : 0f, hasMore ? HPConfig.ModifierMoreText.FontSize.Value : 0f);
+            float rowH = Mathf.Max(shown > 0 ? size : 0f, hasMore ? HPConfig.ModifierMoreText.FontSize.Value : 0f);
             // A row below the name lifts the name; a row above it lifts the indicators.
             float distance = HPConfig.ModifierPlace.Distance.Value;
             // A row under the name lifts the name by the row height plus 2 px, so 16 px icons
             // raise the name 18 px.
-            float rise = cell && onName == NameSide.Below && anySeen ? more + 2f : 0f;
+            float rise = onName && side == NameSide.Below && anySeen ? rowH + 2f : 0f;
             if (rise != _nameRise) { _nameRise = rise; ApplyNameRise(); }
-            _modAboveRise = cell && onName == NameSide.Above && anySeen ? more + distance : 0f;
+            _modAboveRise = onName && side == NameSide.Above && anySeen ? rowH + distance : 0f;
             UpdateStatusAnchor();
 
             _modMoreText.gameObject.SetActive(hasMore);
@@ -753,13 +753,13 @@ namespace HPBarheim.Hud
             float rowW = iconsW + (hasMore ? (shown > 0 ? moreGap : 0f) + moreW : 0f);
 
             // A vertical row placed off the name is laid out as a column.
-            bool besideName = !cell && HPConfig.ModifierIconOrientation.Value == BarOrientation.Vertical;
+            bool column = !onName && HPConfig.ModifierIconOrientation.Value == BarOrientation.Vertical;
             // A column beside the bars cannot carry status badges in line, so the beside row is
             // turned off.
-            if (besideName) _status.SetBesideRow(false, 0, 0);
+            if (column) _status.SetBesideRow(false, 0, 0);
             float w;
             float midH;
-            if (besideName)
+            if (column)
             {
                 float moreH = hasMore ? HPConfig.ModifierMoreText.FontSize.Value : 0f;
                 w = iconsW + (hasMore ? (shown > 0 ? moreGap : 0f) + moreH : 0f);
@@ -784,22 +784,22 @@ namespace HPBarheim.Hud
                 return;
             }
             // Status badges add width only when there is an icon or "+N" for them to sit beside.
-            float total2 = anySeen && status > 0f ? rowW + status : rowW;
+            float totalW = anySeen && status > 0f ? rowW + status : rowW;
 
             float x, y;
-            if (cell)
+            if (onName)
             {
                 float dx = HPConfig.ModifierPlace.OffsetX.Value;
                 float dy = HPConfig.ModifierPlace.OffsetY.Value;
-                switch (onName)
+                switch (side)
                 {
                     case NameSide.Above:
-                        x = _modBaseX + dx - total2 * 0.5f;
-                        y = _nameBoxT + distance + more * 0.5f + dy;
+                        x = _modBaseX + dx - totalW * 0.5f;
+                        y = _nameBoxT + distance + rowH * 0.5f + dy;
                         break;
                     case NameSide.Left:
                         // Right hand edge at the distance outside the glyphs.
-                        x = _nameBoxL - distance - total2 + dx;
+                        x = _nameBoxL - distance - totalW + dx;
                         y = _nameLineY + dy;
                         break;
                     case NameSide.Right:
@@ -807,7 +807,7 @@ namespace HPBarheim.Hud
                         y = _nameLineY + dy;
                         break;
                     default:
-                        x = _modBaseX + dx - total2 * 0.5f;
+                        x = _modBaseX + dx - totalW * 0.5f;
                         y = _modBaseY + dy;
                         break;
                 }
@@ -816,14 +816,14 @@ namespace HPBarheim.Hud
             {
                 Spot p = Placer.Place(HPConfig.ModifierPlace, HPConfig.BarOffsetX.Value, HPConfig.BarOffsetY.Value,
                     HPConfig.BarWidth.Value, HPConfig.BarHeight.Value);
-                x = p.X - p.PivotX * total2; y = KeepOffName(x, total2, p.CenterY(size), Mathf.Max(shown > 0 ? size : 0f, hasMore ? HPConfig.ModifierMoreText.FontSize.Value : 0f));
+                x = p.X - p.PivotX * totalW; y = KeepOffName(x, totalW, p.CenterY(size), Mathf.Max(shown > 0 ? size : 0f, hasMore ? HPConfig.ModifierMoreText.FontSize.Value : 0f));
             }
             // LayoutModifierSlots takes slot 0's centre, so half an icon is added to the row's
             // left edge.
             LayoutModifierSlots(shown, size, spacing, look, x + size * 0.5f, y, false);
             // Status badges start after the "+N" text, not just after the icons.
-            float iconsEnd = x + rowW;
-            _status.SetBesideRow(anySeen && HPConfig.TalentStatusBesideModifiers.Value, iconsEnd, y);
+            float rowEnd = x + rowW;
+            _status.SetBesideRow(anySeen && HPConfig.TalentStatusBesideModifiers.Value, rowEnd, y);
 
             if (hasMore)
             {
@@ -1144,10 +1144,10 @@ namespace HPBarheim.Hud
             if (_prevStagger > 0.5f && sp < 0.05f) _staggerFlashUntil = now + HPConfig.StaggerFlashSeconds.Value;
             _prevStagger = sp;
             bool flash = now < _staggerFlashUntil;
-            bool show2 = (!HPConfig.StaggerBarOnlyWhenActive.Value || sp > 0.01f) || flash;
-            _stagger.SetVisible(show2);
+            bool visible = (!HPConfig.StaggerBarOnlyWhenActive.Value || sp > 0.01f) || flash;
+            _stagger.SetVisible(visible);
             // During the flash the bar is drawn full whatever the current value.
-            if (show2) _stagger.Tick(flash ? 1f : sp, flash);
+            if (visible) _stagger.Tick(flash ? 1f : sp, flash);
         }
 
         private bool ReadStagger(Character c, out float f)
@@ -1374,14 +1374,14 @@ namespace HPBarheim.Hud
             float spacing = look.Spacing.Value;
             float outline = look.OutlinePx;
             // A level 1 enemy has no stars and level n shows n - 1, so level 3 shows two.
-            int level = HPConfig.EnableEnemyStars.Value ? Mathf.Max(_level - 1, 0) : 0;
+            int stars = HPConfig.EnableEnemyStars.Value ? Mathf.Max(_level - 1, 0) : 0;
             Color col = StarColor();
 
             int max = Mathf.Min(HPConfig.EnemyStarMax.Value, MaxStarSlots);
             // Past the cap, a single star is shown followed by the full count. With a cap of 5, a
             // level 8 enemy shows one star and "x7" under the fallback format.
-            bool overflow = level > max;
-            int visible = overflow ? 1 : level;
+            bool overflow = stars > max;
+            int visible = overflow ? 1 : stars;
 
             float countW = 0f;
             float countGap = spacing + 3f;
@@ -1389,7 +1389,7 @@ namespace HPBarheim.Hud
             if (overflow)
             {
                 TextFx.ApplyText(_starCountText, HPConfig.StarCountText);
-                _starCountText.text = FormatStarCount(level);
+                _starCountText.text = FormatStarCount(stars);
                 countW = _starCountText.preferredWidth;
             }
 

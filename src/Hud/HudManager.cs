@@ -179,15 +179,15 @@ namespace HPBarheim.Hud
                 }
 
                 // Marker candidates — an alerted or aware enemy — need a BaseAI.
-                bool markerOnly = false;
+                bool wantsMarker = false;
                 if (alertOn || awareOn)
                 {
                     BaseAI ai = c.GetBaseAI();
                     // An alerted enemy counts only when the alerted marker is on; it does not fall
                     // back to the aware marker.
-                    if (ai != null) markerOnly = ai.IsAlerted() ? alertOn : awareOn && AwarenessProbe.IsAware(ai);
+                    if (ai != null) wantsMarker = ai.IsAlerted() ? alertOn : awareOn && AwarenessProbe.IsAware(ai);
                 }
-                if (!wantsBar && !markerOnly) continue;
+                if (!wantsBar && !wantsMarker) continue;
 
                 if (!_tracked.TryGetValue(c, out Tracked t))
                 {
@@ -227,7 +227,7 @@ namespace HPBarheim.Hud
                 t.InView = flat.sqrMagnitude < 0.25f || (dot > 0f && dot * dot >= threshold * threshold * flat.sqrMagnitude);
                 // The current target shows its bar even outside the view cone.
                 bool showBar = wantsBar && (isTarget || t.InView);
-                if (!showBar && !markerOnly)
+                if (!showBar && !wantsMarker)
                 {
                     if (t.Widget != null) t.Widget.SetVisible(false);
                     continue;
@@ -419,15 +419,14 @@ namespace HPBarheim.Hud
             return sb.ToString();
         }
 
-        private void TickPreview(TMP_FontAsset font, float scale, float dt)
+        private void TickPreview(TMP_FontAsset font, float canvasScale, float dt)
         {
             if (!PreviewSample.EnemyOn) { HidePreview(); return; }
             if (_preview == null) _preview = new EnemyHudWidget(_canvas.transform, font);
             if (_preview.IsHidden) _preview.BindPreview();
             Vector2 sp = PreviewSample.EnemyScreenPoint;
-            // The preview has no character and always shows its bar; here scale is the canvas
-            // scale.
-            _preview.Tick(null, new Vector2(sp.x / scale, sp.y / scale), PreviewSample.State, dt,
+            // The preview has no character and always shows its bar.
+            _preview.Tick(null, new Vector2(sp.x / canvasScale, sp.y / canvasScale), PreviewSample.State, dt,
                           true, StarScale(PreviewSample.Level - 1));
         }
 

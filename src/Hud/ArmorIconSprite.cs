@@ -79,8 +79,7 @@ namespace HPBarheim.Hud
                     // becomes 0.3, then about 0.49, alpha 123.
                     float a = Mathf.Clamp01(grow[i] * 3f);
                     // The glow is white, so its colour comes from the Image tint.
-                    byte w = (byte)Mathf.RoundToInt(255f);
-                    pixels[i] = new Color32(w, w, w, (byte)(Mathf.Pow(a, 0.6f) * 255f));
+                    pixels[i] = new Color32(255, 255, 255, (byte)(Mathf.Pow(a, 0.6f) * 255f));
                 }
 
                 Texture2D tex = new Texture2D(n, n, TextureFormat.RGBA32, false);

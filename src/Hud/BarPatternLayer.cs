@@ -116,11 +116,11 @@ namespace HPBarheim.Hud
                     break;
                 case BarPattern.Diamonds:
                     // A vertical span of height/spacing keeps the tiles square, centered vertically.
-                    float slope = height / spacing;
+                    float span = height / spacing;
                     _tiled.texture = PatternTextures.Diamonds(thickness / spacing);
-                    // Example: height 10 and spacing 20 give slope 0.5, so v runs from 0.25 to
+                    // Example: height 10 and spacing 20 give span 0.5, so v runs from 0.25 to
                     // 0.75. That samples the middle half of the tile and keeps diamonds square.
-                    _tiled.uvRect = new Rect(0f, 0.5f - slope * 0.5f, width / spacing, slope);
+                    _tiled.uvRect = new Rect(0f, 0.5f - span * 0.5f, width / spacing, span);
                     _tiled.enabled = true;
                     break;
             }
@@ -380,7 +380,7 @@ namespace HPBarheim.Hud
             var pixels = new Color32[size];
             for (int x = 0; x < size; x++)
             {
-                pixels[x] = new Color32(255, 255, 255, (byte)(Band(x, (float)size, ratio) * 255f));
+                pixels[x] = new Color32(255, 255, 255, (byte)(Band(x, size, ratio) * 255f));
             }
 
             tex.SetPixels32(pixels);

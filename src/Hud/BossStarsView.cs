@@ -60,22 +60,22 @@ internal sealed class BossStarsView
         float outPx  = icons.OutlinePx;
 
         // Disabled stars or a negative value show an empty row.
-        int shownLevel = HPConfig.EnableBossStars.Value ? Mathf.Max(stars, 0) : 0;
+        int starCount = HPConfig.EnableBossStars.Value ? Mathf.Max(stars, 0) : 0;
 
         // Past the cap the row shrinks to one star and an "xN" count.
         Color starCol = HPConfig.BossStarColor.Value;
         int cap = Mathf.Min(HPConfig.BossStarMax.Value, MaxSlots);
-        bool capped = shownLevel > cap;
+        bool capped = starCount > cap;
         // With a cap of 5 and 7 stars the row becomes one star and "x7". The count shows level -
         // 1, not the level.
-        int shown = capped ? 1 : shownLevel;
+        int shown = capped ? 1 : starCount;
         float countW = 0f;
         float moreGap = icons.Spacing.Value + 3f;
         _count.gameObject.SetActive(capped);
         if (capped)
         {
             TextFx.ApplyText(_count, HPConfig.BossStarCountText);
-            _count.text = FormatCount(shownLevel);
+            _count.text = FormatCount(starCount);
             countW = _count.preferredWidth;
         }
 

@@ -128,12 +128,12 @@ namespace HPBarheim.Hud
             _stunRect.sizeDelta = new Vector2(s, s);
             _stunRect.anchoredPosition = new Vector2(sp.CenterX(s), sp.CenterY(s));
             float outline = lk.OutlinePx;
-            var ok = lk.OutlineColor.Value;
+            var outlineColor = lk.OutlineColor.Value;
             // The ring is drawn only with a positive outline width and a colour that isn't fully
             // transparent.
-            bool ring = outline > 0f && ok.a > 0f;
+            bool ring = outline > 0f && outlineColor.a > 0f;
             if (ring)
-                EnemyHudWidget.SetEdge(_stunEdge, _stunEdgeRect, _stunOutline, _stun.sprite, _stunRect, outline, ok);
+                EnemyHudWidget.SetEdge(_stunEdge, _stunEdgeRect, _stunOutline, _stun.sprite, _stunRect, outline, outlineColor);
             else _stunEdge.sprite = null;
             _stunEdge.gameObject.SetActive(_stunShown && ring && _stunEdge.sprite != null);
         }

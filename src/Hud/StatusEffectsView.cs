@@ -101,9 +101,9 @@ namespace HPBarheim.Hud
             get
             {
                 if (_boss || _count <= 0 || !On || !TalentTreeStatusEffects.Active) return 0f;
-                IconLook c = Look;
-                float size = c.Size.Value;
-                float gap = c.Spacing.Value;
+                IconLook look = Look;
+                float size = look.Size.Value;
+                float gap = look.Spacing.Value;
                 // The leading gap matches the offset LayoutRow puts after the name. Example: size
                 // 24, spacing 4, three icons gives 4 + 72 + 8 = 84.
                 return gap + _count * size + (_count - 1) * gap;

@@ -106,7 +106,7 @@ namespace HPBarheim.Config
         // ---- 13 Damage Numbers ---------------------------------------------
         public static ConfigEntry<bool> EnableDamageNumbers, HideVanillaDamageNumbers, ShowDamageTaken, EnableHealNumbers,
             EnableBlockedNumbers, EnableTooHardNumbers, DamageNumberShowDecimals, DamageNumberAbbreviate,
-            DamageNumberStaggerBonusOrange, DamageNumberPop;
+            DamageNumberStaggeredAsHeavy, DamageNumberPop;
         public static ConfigEntry<string> WeakNumberFormat, ResistantNumberFormat, HealNumberFormat, BlockedNumberFormat;
         public static ConfigEntry<int> DamageNumberMaxCount;
         public static ConfigEntry<float> DamageNumberHeavyScale, DamageNumberKillScale, DamageNumberHeavyThreshold,
@@ -989,7 +989,7 @@ namespace HPBarheim.Config
             DamageNumberHeavyThreshold = Bind("DamageNumberHeavyThreshold", D("DamageNumberHeavyThreshold", 0.15f),
                 "A hit that takes at least this part of the enemy's max health counts as heavy and is bigger and, unless it is a weak or resistant hit, uses the heavy color. 0.15 = 15% or more; 0 = off. (Valheim has no heavy hits; this is HP Barheim's own highlight.)",
                 Range(0f, 1f));
-            DamageNumberStaggerBonusOrange = Bind("DamageNumberStaggeredAsHeavy", D("DamageNumberStaggeredAsHeavy", true),
+            DamageNumberStaggeredAsHeavy = Bind("DamageNumberStaggeredAsHeavy", D("DamageNumberStaggeredAsHeavy", true),
                 "Hits on a staggered enemy (for example right after a parry, when the game adds bonus damage) also count as heavy (bigger, and the heavy color unless the hit is weak or resistant).");
             DamageNumberHeavyScale = Bind("DamageNumberHeavyScale", D("DamageNumberHeavyScale", 1.5f),
                 "Size multiplier for heavy hits. 1.5 = 50% bigger.", Range(0.5f, 4f));

@@ -175,7 +175,7 @@ namespace HPBarheim.Config
         public static ConfigEntry<bool> EnableTooHardNumbers;
         public static ConfigEntry<bool> DamageNumberShowDecimals;
         public static ConfigEntry<bool> DamageNumberAbbreviate;
-        public static ConfigEntry<bool> DamageNumberStaggerBonusOrange;
+        public static ConfigEntry<bool> DamageNumberStaggeredAsHeavy;
         public static ConfigEntry<bool> DamageNumberPop;
         public static ConfigEntry<string> WeakNumberFormat;
         public static ConfigEntry<string> ResistantNumberFormat;
@@ -308,7 +308,7 @@ namespace HPBarheim.Config
         private const string IntensityHelp =
             " 1 = as strong as its color allows, 0.5 = half as strong, 0 = invisible.";
 
-        private const string NotFixed =
+        private const string OffsetHelp =
             " Fine adjustment on top of Position, Alignment and Distance.";
 
         private const string CllcSection = "20. Creature Level & Loot Control";
@@ -355,12 +355,12 @@ namespace HPBarheim.Config
                 description += " (Not saved in layouts.)";
             if (hidden)
                 a.Hidden = true;
-            Func<bool> section = _sectionIf;
-            a.VisibleIf = section == null
+            Func<bool> sectionIf = _sectionIf;
+            a.VisibleIf = sectionIf == null
                 ? visibleIf
                 : visibleIf == null
-                    ? section
-                    : (Func<bool>)(() => section() && visibleIf());
+                    ? sectionIf
+                    : () => sectionIf() && visibleIf();
             return _cfg.Bind(_section, key, value,
                 new ConfigDescription(description, values, a));
         }
@@ -439,10 +439,10 @@ namespace HPBarheim.Config
                     ? pl.NameSide.Value != NameSide.Below
                     : pl.OnName && nameAbove || pl.Position.Value != BarPos.Inside && (sideUsed == null || sideUsed()));
             pl.OffsetX = Bind(p + "OffsetX", D(p + "OffsetX", 0f),
-                "Moves " + what + " left or right, in pixels. Positive = right." + NotFixed, Range(-500f,
+                "Moves " + what + " left or right, in pixels. Positive = right." + OffsetHelp, Range(-500f,
                     500f));
             pl.OffsetY = Bind(p + "OffsetY", D(p + "OffsetY", 0f),
-                "Moves " + what + " up or down, in pixels. Positive = up." + NotFixed, Range(-500f,
+                "Moves " + what + " up or down, in pixels. Positive = up." + OffsetHelp, Range(-500f,
                     500f));
             return pl;
         }
@@ -733,8 +733,8 @@ namespace HPBarheim.Config
                         continue;
                     }
 
-                    if (RenamedKeys.TryGetValue(key, out string was))
-                        key = was;
+                    if (RenamedKeys.TryGetValue(key, out string renamed))
+                        key = renamed;
                     if (MovedKeys.TryGetValue(key, out string[] where))
                     {
                         // A setting moved to another section: carry it over if it is still in its old one.
@@ -855,8 +855,7 @@ namespace HPBarheim.Config
         {
             try
             {
-                Dictionary<ConfigDefinition, string> orphans = Orphans(c);
-                orphans?.Remove(new ConfigDefinition(section, key));
+                Orphans(c)?.Remove(new ConfigDefinition(section, key));
             }
             catch (Exception)
             {
@@ -1471,7 +1470,7 @@ namespace HPBarheim.Config
                 "bigger and, unless it is a weak or resistant hit, uses the heavy color. 0.15 = 15% or " +
                 "more; 0 = off. (Valheim has no heavy hits; this is HP Barheim's own highlight.)",
                 Range(0f, 1f));
-            DamageNumberStaggerBonusOrange = Bind("DamageNumberStaggeredAsHeavy",
+            DamageNumberStaggeredAsHeavy = Bind("DamageNumberStaggeredAsHeavy",
                 D("DamageNumberStaggeredAsHeavy", true),
                 "Hits on a staggered enemy (for example right after a parry, when the game adds bonus " +
                 "damage) also count as heavy (bigger, and the heavy color unless the hit is weak or " +

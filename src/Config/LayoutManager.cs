@@ -87,15 +87,15 @@ namespace HPBarheim.Config
             Dictionary<string, object> typed = null;
             Dictionary<string, string> text = null;
             string file = Path.Combine(Folder(boss), name + ".json");
-            int b = Array.IndexOf(BuiltIns(boss), name);
-            if (b < 0)
+            int builtIn = Array.IndexOf(BuiltIns(boss), name);
+            if (builtIn < 0)
                 text = Read(file);
             else
             {
-                typed = boss && b > 0
+                typed = boss && builtIn > 0
                     ? PresetManager.Resolve(name, new[] { PresetManager.LayerOf(Enum.Parse<BossPreset>(name)) })
                     : new Dictionary<string, object>();
-                if (!boss && b > 0)
+                if (!boss && builtIn > 0)
                     text = PresetManager.SmallBar();
             }
             if (typed == null && text == null)

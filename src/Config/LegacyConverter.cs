@@ -170,9 +170,9 @@ internal static class LegacyConverter
                                   "TooHardNumberColor" })
             x.Copy(k);
         Text(x, "DamageNumber", "DamageNumberFont", "DamageNumberFontSize", null,
-             TextStyle.Bold, null, "-",
+             TextStyle.Bold, null, HasNoTint,
              null, null, null, null,
-             "DamageNumberOutlineWidth", "DamageNumberOutlineColor", Black, null, null, "-", null);
+             "DamageNumberOutlineWidth", "DamageNumberOutlineColor", Black, null, null, HasNoTint, null);
 
         // ---------------- Boss bars ----------------
         foreach (var k in new[] { "EnableBossBar", "HideVanillaBossHud", "BossShowWhenAlerted",

@@ -236,7 +236,7 @@ namespace HPBarheim.Hud
             // Heavy needs a positive threshold and max health; a threshold of 0.25 makes 30 damage
             // on a 100 HP target heavy.
             var heavy = !isPlayer && !kill && (crit
-                || (staggered && HPConfig.DamageNumberStaggerBonusOrange.Value)
+                || (staggered && HPConfig.DamageNumberStaggeredAsHeavy.Value)
                 || (HPConfig.DamageNumberHeavyThreshold.Value > 0f && max > 0f && damage / max >= HPConfig.DamageNumberHeavyThreshold.Value));
             // Scale is applied before the color chain, so a heavy hit keeps its larger size even
             // when weak, resistant or elemental color wins.

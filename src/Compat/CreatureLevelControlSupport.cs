@@ -195,23 +195,23 @@ namespace HPBarheim.Compat
         {
             // For always reads immediately, ignoring the interval, so a new bar shows current
             // values.
-            var i = _infos.GetValue(c, _ => new CllcInfo());
-            Refresh(i, c, true);
-            return i;
+            var info = _infos.GetValue(c, _ => new CllcInfo());
+            Refresh(info, c, true);
+            return info;
         }
 
         /// <summary>Returns true when the mod's values changed.</summary>
-        public static bool Refresh(CllcInfo i, Character c, bool now = false)
+        public static bool Refresh(CllcInfo info, Character c, bool now = false)
         {
             var t = Time.time;
-            if (!now && t < i.NextRead)
+            if (!now && t < info.NextRead)
             {
                 return false;
             }
 
             // The next read is scheduled before the checks, so a missing character or failed setup
             // is not retried every frame either.
-            i.NextRead = t + ReadInterval;
+            info.NextRead = t + ReadInterval;
             if (c == null || !_ok)
             {
                 return false;
@@ -237,16 +237,16 @@ namespace HPBarheim.Compat
 
                 // When nothing changed, Version stays the same, so cached names and visuals are
                 // kept.
-                if (effect == i.Effect && infusion == i.Infusion && affix == i.Affix && twin == i.Twin)
+                if (effect == info.Effect && infusion == info.Infusion && affix == info.Affix && twin == info.Twin)
                 {
                     return false;
                 }
 
-                i.Effect = effect;
-                i.Infusion = infusion;
-                i.Affix = affix;
-                i.Twin = twin;
-                i.Version++;
+                info.Effect = effect;
+                info.Infusion = infusion;
+                info.Affix = affix;
+                info.Twin = twin;
+                info.Version++;
                 return true;
             }
             catch (Exception ex)
@@ -282,9 +282,9 @@ namespace HPBarheim.Compat
 
             // NextRead = -1 makes the first Refresh here read at once; after that it follows the
             // two-second interval.
-            var i = _infos.GetValue(c, _ => new CllcInfo { NextRead = -1f });
-            Refresh(i, c);
-            return i.Twin;
+            var info = _infos.GetValue(c, _ => new CllcInfo { NextRead = -1f });
+            Refresh(info, c);
+            return info.Twin;
         }
 
         public static bool EffectAsColor
@@ -375,11 +375,11 @@ namespace HPBarheim.Compat
             }
         }
 
-        public static string DisplayName(CllcInfo i, string prefab, string name, bool boss)
+        public static string DisplayName(CllcInfo info, string prefab, string name, bool boss)
         {
-            var effect = !boss && EffectAsText ? i.Effect : CllcEffect.None;
-            var infusion = !boss && InfusionInName ? i.Infusion : CllcInfusion.None;
-            var affix = boss && HPConfig.CllcAffixInBossName.Value ? i.Affix : CllcAffix.None;
+            var effect = !boss && EffectAsText ? info.Effect : CllcEffect.None;
+            var infusion = !boss && InfusionInName ? info.Infusion : CllcInfusion.None;
+            var affix = boss && HPConfig.CllcAffixInBossName.Value ? info.Affix : CllcAffix.None;
             if (effect == CllcEffect.None && infusion == CllcInfusion.None && affix == CllcAffix.None)
             {
                 return name;
@@ -388,14 +388,14 @@ namespace HPBarheim.Compat
             // The cache key covers every input to the name, so a change in the name, prefab or any
             // trait rebuilds it once. Otherwise the cached string is reused.
             var key = prefab + "|" + name + "|" + (int)effect + "|" + (int)infusion + "|" + (int)affix;
-            if (key == i.NameKey)
+            if (key == info.NameKey)
             {
-                return i.Name;
+                return info.Name;
             }
 
-            i.NameKey = key;
-            i.Name = Translate(prefab, name, effect, infusion, affix);
-            return i.Name;
+            info.NameKey = key;
+            info.Name = Translate(prefab, name, effect, infusion, affix);
+            return info.Name;
         }
 
         private static string Translate(
@@ -460,9 +460,9 @@ namespace HPBarheim.Compat
         /// Appends the effect, infusion and affix icons to buf from start while they fit and
         /// returns the next index; total counts every icon, also those that did not fit ("+N").
         /// </summary>
-        public static int Sprites(CllcEffect e, CllcInfusion f, CllcAffix a, Sprite[] buf, int start, ref int total)
+        public static int Sprites(CllcEffect effect, CllcInfusion infusion, CllcAffix affix, Sprite[] buf, int start, ref int total)
         {
-            foreach (var s in new[] { Hud.ModifierIconSprite.Cllc(e), Hud.ModifierIconSprite.Cllc(f), Hud.ModifierIconSprite.Cllc(a) })
+            foreach (var s in new[] { Hud.ModifierIconSprite.Cllc(effect), Hud.ModifierIconSprite.Cllc(infusion), Hud.ModifierIconSprite.Cllc(affix) })
             {
                 if (s == null) continue;
                 total++;
@@ -471,10 +471,10 @@ namespace HPBarheim.Compat
             return start;
         }
 
-        public static string PreviewName(CllcInfo i, string name, bool boss)
+        public static string PreviewName(CllcInfo info, string name, bool boss)
         {
             // The name doubles as the prefab, because previews have no prefab.
-            return DisplayName(i, name, name, boss);
+            return DisplayName(info, name, name, boss);
         }
 
         /// <summary>Adds CLLC's infusion resistances on top.</summary>

@@ -261,14 +261,14 @@ namespace HPBarheim.Compat
                 if (!_inGameNameTried)
                 {
                     _inGameNameTried = true;
-                    Type qct = AccessTools.TypeByName("StarLevelSystem.modules.UI.QuickConfigureTool");
-                    _inGameName = qct != null ? AccessTools.Method(qct, "ModifierInGameName") : null;
+                    Type toolType = AccessTools.TypeByName("StarLevelSystem.modules.UI.QuickConfigureTool");
+                    _inGameName = toolType != null ? AccessTools.Method(toolType, "ModifierInGameName") : null;
                     if (_inGameName != null && _inGameName.GetParameters().Length != 1) _inGameName = null;
                 }
                 if (_inGameName != null)
                 {
                     Type pt = _inGameName.GetParameters()[0].ParameterType;
-                    object arg = pt == typeof(string) ? (object)id
+                    object arg = pt == typeof(string) ? id
                         : pt.IsEnum ? Enum.Parse(pt, id) : null;
                     if (arg != null) w = _inGameName.Invoke(null, new[] { arg }) as string;
                 }

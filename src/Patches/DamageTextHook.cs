@@ -121,10 +121,10 @@ namespace HPBarheim.Patches
                 // With damage numbers off the game always draws its own.
                 if (!HPConfig.EnableDamageNumbers.Value) return true;
 
-                bool crit; int pe, pk;
+                bool crit; int povElement, povKind;
                 // Convert.ToInt32 also reads PathOfValheiman's values, which are not valid
                 // TextType members.
-                string type = ResolveType(__args[_iType], out crit, out pe, out pk);
+                string type = ResolveType(__args[_iType], out crit, out povElement, out povKind);
 
                 if (!IsHandledType(type))
                 {
@@ -149,9 +149,9 @@ namespace HPBarheim.Patches
                 {
                     if (!HPConfig.EnableTooHardNumbers.Value) return true;
 
-                    Player lp = Player.m_localPlayer;
+                    Player local = Player.m_localPlayer;
                     float maxD = HPConfig.DamageNumberMaxDistance.Value;
-                    if (lp == null || (pos - lp.transform.position).sqrMagnitude > maxD * maxD) return true;
+                    if (local == null || (pos - local.transform.position).sqrMagnitude > maxD * maxD) return true;
                 }
                 else
                 {
@@ -175,7 +175,7 @@ namespace HPBarheim.Patches
 
                 var h = new Hit();
                 h.Target = target; h.Pos = pos; h.TypeName = type;
-                h.Value = value; h.Crit = crit; h.PovElement = pe; h.PovKind = pk; h.MySelf = mySelf;
+                h.Value = value; h.Crit = crit; h.PovElement = povElement; h.PovKind = povKind; h.MySelf = mySelf;
                 // Stagger state is read at capture time, since it may have ended by the time the
                 // view consumes the hit.
                 h.Staggered = target != null && !target.IsPlayer() && target.IsStaggering();

@@ -193,7 +193,7 @@ namespace UnityEngine
         }
     }
 
-    // The engine loop the host and the tests drive (see the agreed host interface).
+    // The engine loop the host and the tests drive.
     public static class StubEngine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();

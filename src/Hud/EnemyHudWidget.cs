@@ -816,7 +816,7 @@ namespace HPBarheim.Hud
             {
                 Spot p = Placer.Place(HPConfig.ModifierPlace, HPConfig.BarOffsetX.Value, HPConfig.BarOffsetY.Value,
                     HPConfig.BarWidth.Value, HPConfig.BarHeight.Value);
-                x = p.X - p.PivotX * totalW; y = KeepOffName(x, totalW, p.CenterY(size), Mathf.Max(shown > 0 ? size : 0f, hasMore ? HPConfig.ModifierMoreText.FontSize.Value : 0f));
+                x = p.X - p.PivotX * totalW; y = KeepOffName(x, totalW, p.CenterY(size), rowH);
             }
             // LayoutModifierSlots takes slot 0's centre, so half an icon is added to the row's
             // left edge.
